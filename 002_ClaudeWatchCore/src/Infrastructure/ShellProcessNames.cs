@@ -1,0 +1,23 @@
+namespace ClaudeWatch.Core.Infrastructure;
+
+/// <summary>
+/// Process names treated as "shell, not terminal" for self-window exclusion
+/// (plan-common.md §12.3).
+/// </summary>
+public static class ShellProcessNames
+{
+    /// <summary>
+    /// Accepts a name with or without ".exe", since process names usually lack the extension;
+    /// comparison ignores case.
+    /// </summary>
+    public static bool Contains(string processName)
+    {
+        if (string.IsNullOrEmpty(processName)) return false;
+        return Names.Contains(processName) || Names.Contains(processName + ".exe");
+    }
+
+    private static readonly HashSet<string> Names = new(StringComparer.OrdinalIgnoreCase)
+    {
+        "explorer.exe", "sihost.exe", "dwm.exe", "ApplicationFrameHost.exe",
+    };
+}

@@ -1,0 +1,16 @@
+namespace ClaudeWatch.Core.Models;
+
+/// <summary>Session state (docs/plan-common.md §3, docs/plan-ui.md §4.2).</summary>
+public enum SessionState
+{
+    /// <summary>
+    /// Ended is terminal; Completed and Error are what WatchSnapshot groups as needing attention.
+    /// </summary>
+    Idle,
+    Running,
+    WaitingInput,
+    WaitingApproval,
+    Completed,
+    Error,
+    Ended,
+}
