@@ -92,8 +92,8 @@ public sealed partial class SessionRegistry
         // must not revive the session; a repeated prompt is dropped as well.
         if (!e.FromSubagent
             && e.Kind is AgentEventKind.PromptSubmitted or AgentEventKind.TurnCompleted or
-                AgentEventKind.TurnFailed or AgentEventKind.ApprovalRequested or
-                AgentEventKind.InputRequested or AgentEventKind.SessionEnded)
+                AgentEventKind.TurnFailed or AgentEventKind.NeedsApproval or
+                AgentEventKind.NeedsInput or AgentEventKind.SessionEnded)
         {
             // Equal timestamps pass the first two checks. Only a PromptSubmitted identical to the
             // last prompt is treated as a repeat.
@@ -349,6 +349,12 @@ public sealed partial class SessionRegistry
         usage.FiveHourUsedPercent is not null && usage.FiveHourResetsAt is not null
         || usage.Source == UsageSource.Cli && usage.FiveHourUsedPercent == 0
             && usage.FiveHourResetsAt is null;
+
+    /// <summary>
+    /// The usage carries a five-hour window: both its used percentage and its reset time.
+    /// </summary>
+    private static bool HasActiveFiveHourWindow(UsageInfo usage) =>
+        usage.FiveHourUsedPercent is not null && usage.FiveHourResetsAt is not null;
 
     /// <summary>
     /// A missing reset time does not make a window stale; only a known, passed reset does.

@@ -28,7 +28,7 @@ public static class SessionStateMachine
         // Heartbeat lead out of Ended, and PromptSubmitted leads out of it straight to Running.
         return kind switch
         {
-            AgentEventKind.SessionStarted => current is SessionState.Starting or SessionState.Ended
+            AgentEventKind.SessionStarted => current is SessionState.Idle or SessionState.Ended
                 ? SessionState.Idle
                 : current,
 
@@ -52,7 +52,7 @@ public static class SessionStateMachine
             AgentEventKind.NeedsApproval => current == SessionState.Ended ? current : SessionState.WaitingApproval,
             AgentEventKind.NeedsInput => current == SessionState.Ended ? current : SessionState.WaitingInput,
             AgentEventKind.TurnCompleted => current == SessionState.Ended ? current : SessionState.Completed,
-            AgentEventKind.TurnFailed => current == SessionState.Ended ? current : SessionState.Failed,
+            AgentEventKind.TurnFailed => current == SessionState.Ended ? current : SessionState.Error,
 
             // A subagent event must not move the session itself: a subagent start says nothing
             // about the session becoming busy, and a subagent stop says nothing about the session
