@@ -30,10 +30,11 @@ public sealed class SessionListViewModel : ObservableObject
 
     public void Refresh(DateTimeOffset now)
     {
-        foreach (var item in Attention.Concat(Running).Concat(Waiting)) item.Refresh(now);
+        foreach (var item in Items) item.Refresh(now);
         Usage.Refresh(now);
     }
 
-    public SessionItemViewModel? Find(string sessionId) =>
-        Attention.Concat(Running).Concat(Waiting).FirstOrDefault(item => item.SessionId == sessionId);
+    public SessionItemViewModel? Find(string sessionId) => Items.FirstOrDefault(item => item.SessionId == sessionId);
+
+    private IEnumerable<SessionItemViewModel> Items => Attention.Concat(Running).Concat(Waiting);
 }
