@@ -1,3 +1,4 @@
+using ClaudeWatch.App;
 using ClaudeWatch.App.Logging;
 using ClaudeWatch.App.Notifications;
 using ClaudeWatch.App.ViewModels;
@@ -168,5 +169,17 @@ public class AppTests
         settings.DimWhenAllQuiet = false;
         compact.Apply(new WatchSnapshot());
         Assert.False(compact.IsQuiet);
+    }
+
+    [Fact]
+    public void SecondInstanceIsTurnedAwayWhileTheFirstHoldsTheName()
+    {
+        var name = "Local\\cw-test-" + Guid.NewGuid().ToString("N");
+        Assert.True(SingleInstanceGuard.TryAcquire(name, out var first));
+        Assert.False(SingleInstanceGuard.TryAcquire(name, out var second));
+        Assert.Null(second);
+        first!.Dispose();
+        Assert.True(SingleInstanceGuard.TryAcquire(name, out var again));
+        again!.Dispose();
     }
 }

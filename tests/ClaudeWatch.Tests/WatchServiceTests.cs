@@ -20,6 +20,7 @@ public sealed class WatchServiceTests : IDisposable
     private readonly TestLogger _logger = new();
     private readonly BlockingCollection<WatchSnapshot> _snapshots = new();
     private WatchService? _service;
+    private Process? _claudeApp;
 
     public WatchServiceTests()
     {
@@ -27,7 +28,16 @@ public sealed class WatchServiceTests : IDisposable
         Environment.SetEnvironmentVariable("CLAUDE_WATCH_ROOT", Path.Combine(Path.GetTempPath(), "cw-test-root"));
     }
 
-    public void Dispose() => _service?.Dispose();
+    public void Dispose()
+    {
+        _service?.Dispose();
+        if (_claudeApp is null) return;
+        // Ended by its own id, so no other process named Claude is touched.
+        try { Process.GetProcessById(_claudeApp.Id).Kill(); }
+        catch (ArgumentException) { /* already gone */ }
+        _claudeApp.WaitForExit();
+        _claudeApp.Dispose();
+    }
 
     private WatchService Start(Func<CancellationToken, Task<UsageInfo?>>? usageProvider = null)
     {
@@ -82,6 +92,27 @@ public sealed class WatchServiceTests : IDisposable
         Send("hook", $$"""{"session_id":"s-2","hook_event_name":"UserPromptSubmit","cwd":"/work/app","prompt":"x","cw_host_pid":{{host.Id}}}""");
         WaitFor(s => s.RunningCount == 1);
         WaitFor(s => s.RunningCount == 0);
+    }
+
+    [Fact]
+    public void ClaudeAppExitIsRaisedOnceAfterTheAppWasSeen()
+    {
+        // On Linux a copy of sleep stands in for the packaged app: its name is Claude and its path
+        // holds a folder literally named \WindowsApps\.
+        var folder = Directory.CreateTempSubdirectory().CreateSubdirectory(@"\WindowsApps\").FullName;
+        var executable = Path.Combine(folder, ClaudeDesktopApp.ProcessName);
+        File.Copy("/usr/bin/sleep", executable);
+        _claudeApp = Process.Start(executable, "60");
+        _settings.ExitWithClaudeApp = true;
+        var exits = new BlockingCollection<bool>();
+        Start().ClaudeAppExited += (_, _) => exits.Add(true);
+        WaitFor(_ => true);
+        WaitFor(_ => true); // the second snapshot comes from a tick, which has seen the app
+
+        _claudeApp.Kill();
+        _claudeApp.WaitForExit();
+        Assert.True(exits.TryTake(out _, Patience));
+        Assert.False(exits.TryTake(out _, TimeSpan.FromMilliseconds(500)));
     }
 
     [Fact]

@@ -63,8 +63,10 @@ public sealed class WatchService : IDisposable
         _loop = new Thread(RunLoop) { IsBackground = true, Name = "ClaudeWatch.Watch" };
         _loop.Start();
         var pipeName = IpcNames.Pipe;
+        // Called directly, each listener opens its pipe instance before Start returns; where pipes
+        // share one socket, a lone early instance closing would drop a message already queued on it.
         for (var i = 0; i < IpcNames.PipeMaxServerInstances; i++)
-            _listeners.Add(Task.Run(() => ListenAsync(pipeName, _cancellation.Token)));
+            _listeners.Add(ListenAsync(pipeName, _cancellation.Token));
         if (_options.UsageRefreshEnabled && _usageProvider is not null) Post(() => ReadUsage(null));
         Post(Publish);
     }
