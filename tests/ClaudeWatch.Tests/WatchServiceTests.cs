@@ -32,9 +32,9 @@ public sealed class WatchServiceTests : IDisposable
     {
         _service?.Dispose();
         if (_claudeApp is null) return;
-        // Ended by its own id, so no other process named Claude is touched.
-        try { Process.GetProcessById(_claudeApp.Id).Kill(); }
-        catch (ArgumentException) { /* already gone */ }
+        // Ended through its own Process, which knows its id and does nothing once the process has
+        // exited, so no other process named Claude, nor one reusing the id, is touched.
+        _claudeApp.Kill();
         _claudeApp.WaitForExit();
         _claudeApp.Dispose();
     }
