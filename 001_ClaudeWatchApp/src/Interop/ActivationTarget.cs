@@ -6,7 +6,7 @@ namespace ClaudeWatch.App.Interop;
 
 /// <summary>
 /// How a session row identifies the VS Code window it should raise. It is handed to
-/// <see cref="IWindowActivator.Raise"/>.
+/// <see cref="WindowActivator.Activate"/>.
 /// </summary>
 /// <remarks>
 /// There is deliberately no Window Title here, and no session id, file name, body text or agent

@@ -1,6 +1,7 @@
 /*
  * Shows a request as a Windows toast (title, body, the session id as an argument) through
- * Microsoft.Toolkit.Uwp.Notifications. On a system without toasts it says so instead of trying.
+ * Microsoft.Toolkit.Uwp.Notifications. The toast itself is silent: the sound sink alone plays the
+ * sound, as the sound switch says. On a system without toasts it says so instead of trying.
  */
 using System.Runtime.CompilerServices;
 using ClaudeWatch.Core.Notifications;
@@ -26,5 +27,6 @@ public sealed class WindowsToastPlatform
             .AddArgument("sessionId", request.SessionId)
             .AddText(request.Title)
             .AddText(request.Body)
+            .AddAudio(new ToastAudio { Silent = true })
             .Show();
 }

@@ -4,7 +4,8 @@ namespace ClaudeWatch.Core.Models;
 public enum SessionState
 {
     /// <summary>
-    /// Ended is terminal; Completed and Error are what WatchSnapshot groups as needing attention.
+    /// Ended is terminal; WaitingApproval, WaitingInput and Error are what WatchSnapshot groups as
+    /// needing attention.
     /// </summary>
     Idle,
     Running,

@@ -6,7 +6,8 @@ namespace ClaudeWatch.Core.Models;
 /// </summary>
 public sealed class WatchSnapshot
 {
-    /// <summary>Sessions that need attention (Completed or Error).</summary>
+    /// <summary>Sessions that need attention (WaitingApproval, WaitingInput or Error), StateSince
+    /// asc.</summary>
     public IReadOnlyList<SessionInfo> Attention { get; init; } = Array.Empty<SessionInfo>();
 
     /// <summary>Running: informational, StateSince asc.</summary>
@@ -19,8 +20,8 @@ public sealed class WatchSnapshot
     public int RunningCount => Running.Count;
 
     /// <summary>
-    /// Idle and Waiting sessions merged; the truncated remainder is exposed separately via
-    /// <see cref="WaitingOverflowCount"/> for the standalone overflow notice row.
+    /// Idle and Completed sessions merged, StateSince desc; the truncated remainder is exposed
+    /// separately via <see cref="WaitingOverflowCount"/> for the standalone overflow notice row.
     /// </summary>
     public IReadOnlyList<SessionInfo> Waiting { get; init; } = Array.Empty<SessionInfo>();
 

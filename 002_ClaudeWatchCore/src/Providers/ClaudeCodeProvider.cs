@@ -1,3 +1,4 @@
+using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
 using System.Text.Json;
 using ClaudeWatch.Core.Abstractions;
@@ -436,7 +437,7 @@ public sealed class ClaudeCodeProvider : IAgentProvider
 
     // ── JSON helpers ──
 
-    private static bool TryParseObject(string json, out JsonDocument? document)
+    private static bool TryParseObject(string json, [NotNullWhen(true)] out JsonDocument? document)
     {
         document = null;
         if (string.IsNullOrWhiteSpace(json))

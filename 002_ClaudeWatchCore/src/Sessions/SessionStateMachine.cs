@@ -4,7 +4,7 @@ namespace ClaudeWatch.Core.Sessions;
 
 /// <summary>
 /// Pure state transition table: current state plus an event kind yields the next state. Instance
-/// reconciliation (i.e. choosing WHICH event to feed) happens in <see cref="SessionManager"/>;
+/// reconciliation (i.e. choosing WHICH event to feed) happens in <see cref="SessionRegistry"/>;
 /// this class stays side-effect free and trivially unit-testable.
 ///
 /// Design rules enforced here:
