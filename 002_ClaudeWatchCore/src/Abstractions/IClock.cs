@@ -1,7 +1,7 @@
 namespace ClaudeWatch.Core.Abstractions;
 
 /// <summary>
-/// The owner's clock (plan-common.md §5.6). Injectable so state-machine tests can drive
+/// The owner's clock. Injectable so state-machine tests can drive
 /// StateSince without sleeping.
 /// </summary>
 public interface IClock

@@ -1,7 +1,7 @@
 namespace ClaudeWatch.Core.Infrastructure;
 
 /// <summary>
-/// %LOCALAPPDATA%\ClaudeWatch layout (docs/plan-common.md §11):
+/// %LOCALAPPDATA%\ClaudeWatch layout:
 ///   status\      one JSON per session (StatusLine sink)
 ///   tmp\         atomic-write staging
 ///   spool\       Relay's durable storage when the pipe is unreachable

@@ -1,7 +1,7 @@
 namespace ClaudeWatch.Core.Infrastructure;
 
 /// <summary>
-/// Named pipe and mutex names (docs/plan-common.md §11); both scoped to this user.
+/// Named pipe and mutex names; both scoped to this user.
 /// </summary>
 public static class IpcNames
 {

@@ -1,8 +1,7 @@
 namespace ClaudeWatch.Core.Infrastructure;
 
 /// <summary>
-/// Process names treated as "shell, not terminal" for self-window exclusion
-/// (plan-common.md §12.3).
+/// Process names treated as "shell, not terminal" for self-window exclusion.
 /// </summary>
 public static class ShellProcessNames
 {

@@ -1,6 +1,6 @@
 namespace ClaudeWatch.Core.Models;
 
-/// <summary>Normalized event a provider adapter produces (docs/plan-common.md §3).</summary>
+/// <summary>Normalized event a provider adapter produces.</summary>
 public sealed class AgentEvent
 {
     /// <summary>

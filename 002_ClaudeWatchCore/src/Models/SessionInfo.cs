@@ -1,6 +1,6 @@
 namespace ClaudeWatch.Core.Models;
 
-/// <summary>Observable truth for one session (docs/plan-common.md §3).</summary>
+/// <summary>Observable truth for one session.</summary>
 public sealed class SessionInfo
 {
     public string SessionId { get; init; } = string.Empty;

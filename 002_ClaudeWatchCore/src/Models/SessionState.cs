@@ -1,6 +1,6 @@
 namespace ClaudeWatch.Core.Models;
 
-/// <summary>Session state (docs/plan-common.md §3, docs/plan-ui.md §4.2).</summary>
+/// <summary>Session state.</summary>
 public enum SessionState
 {
     /// <summary>

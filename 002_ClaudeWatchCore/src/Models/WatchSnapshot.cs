@@ -1,7 +1,7 @@
 namespace ClaudeWatch.Core.Models;
 
 /// <summary>
-/// What the owner publishes for the UI per change (plan-common.md §4) — the single
+/// What the owner publishes for the UI per change — the single
 /// source for both the tray menu and the interactive surface.
 /// </summary>
 public sealed class WatchSnapshot

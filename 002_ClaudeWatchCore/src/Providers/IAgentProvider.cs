@@ -3,7 +3,7 @@ using ClaudeWatch.Core.Models;
 namespace ClaudeWatch.Core.Providers;
 
 /// <summary>
-/// One provider adapter (docs/plan-common.md §3): translates a provider's native hook/
+/// One provider adapter: translates a provider's native hook/
 /// statusline payload into the common <see cref="AgentEvent"/>.
 /// </summary>
 public interface IAgentProvider

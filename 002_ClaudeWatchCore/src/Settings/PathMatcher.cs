@@ -1,6 +1,6 @@
 namespace ClaudeWatch.Core.Settings;
 
-/// <summary>作業ディレクトリが除外対象かを判定する（設計書 7.4 OPEN-02）。</summary>
+/// <summary>作業ディレクトリが除外対象かを判定する。</summary>
 public static class PathMatcher
 {
     /// <summary>

@@ -25,7 +25,7 @@ public sealed class SettingsStore
         _logger = logger;
     }
 
-    // 本番用の設定ファイル（設計書 9.2）
+    // 本番用の設定ファイル
     public static string DefaultFilePath => ClaudeWatchPaths.SettingsFile;
 
     public string FilePath { get; }
