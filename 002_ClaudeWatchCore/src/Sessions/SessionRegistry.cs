@@ -229,13 +229,13 @@ public sealed partial class SessionRegistry
             var stale = now - s.LastEventAt > TimeSpan.FromMinutes(_settings.SessionTtlMinutes);
             if (!stale && !hostGone) continue;
 
-            var p = s.State;
-            var ss = s.StateSince;
+            var previousState = s.State;
+            var previousSince = s.StateSince;
             s.State = SessionState.Ended;
             s.StateSince = now;
             s.CompletionDeferredAt = null;
             s.RunningSubagentIds.Clear();
-            transitions.Add(new StateTransition(s, p, SessionState.Ended, now, ss));
+            transitions.Add(new StateTransition(s, previousState, SessionState.Ended, now, previousSince));
         }
 
         return transitions;
