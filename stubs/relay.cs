@@ -2,7 +2,7 @@
 // is not here). Reads the payload JSON from stdin, adds cw_occurred_at (now, UTC, round-trip) when
 // it is absent, and sends "hook" or "status", a newline and the payload to the pipe.
 // Usage: dotnet run stubs/relay.cs -- hook|status < payload.json
-#:project ../002_ClaudeWatchCore/ClaudeWatch.Core.csproj
+#:project ../ClaudeWatch.Core/ClaudeWatch.Core.csproj
 using System.IO.Pipes;
 using System.Text;
 using System.Text.Json.Nodes;
