@@ -85,7 +85,7 @@ public sealed class SettingsStore
 
             var rawValue = property.Value.GetRawText();
             // 長い値は先頭 200 文字に切り詰めて記録する
-            _logger?.Warn($"設定「{property.Name}」の値 {(rawValue.Length > 200 ? rawValue[..200] + "…" : rawValue)} を読み取れなかったため、" + $"この項目だけ既定値を使います（他の設定はファイルの値のまま読み込みました）: {FilePath}");
+            _logger?.Warn($"設定「{property.Name}」の値 {(rawValue.Length > 200 ? rawValue[..200] + "…" : rawValue)} を読み取れなかったため、この項目だけ既定値を使います（他の設定はファイルの値のまま読み込みました）: {FilePath}");
         }
 
         // Properties dropped here are simply absent, so the AppSettings initializers supply their
